@@ -253,13 +253,13 @@ namespace ShortcutToolkit.Tools.BackupTool
             {
                 // 本地路径必须明确带根（盘符/UNC）：ini 是明文可手工改写，
                 // 相对路径会因启动目录随启动方式变化而指向不同本地目录。
-                if (!Path.IsPathRooted(p) || p.IndexOf('\\') < 0) return false;
+                if (!Path.IsPathRooted(p) || p.IndexOf(Path.DirectorySeparatorChar) < 0) return false;
             }
             catch { return false; }
             // A colon at index 1 together with a backslash somewhere passes. Position 2 is not
             // checked separately.
             if (p.IndexOf(':') == 1) return true;                     // C:\xxx
-            return p.StartsWith("\\\\");                               // \\server\share
+            return p.StartsWith("\\\\") || (Path.DirectorySeparatorChar == '/' && p[0] == '/'); // \\server\share；Mono: /home/xxx
         }
 
         /// <summary>

@@ -281,7 +281,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         // 导致下载方根本读不到该配置，身份隔离始终失效。只能比对文件名本身。
         private static readonly string[] OwnConfigFiles = { "BackupClient.ini", "BackupServer.ini" };
 
-        private static bool Skip(string path)
+        internal static bool Skip(string path)
         {
             // 统一排除规则：管理页「排除」维护的条目按文件路径匹配（覆盖目录与整任务名两种语义）
             if (SyncEngine.ServerRuleHit(path))
@@ -316,7 +316,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             string t = Safe(task);
             if (t == null) return null;
             string full = Path.GetFullPath(Net35.Combine(root, t));
-            string rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            string rootFull = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             // The root prefix ends in a backslash, so a sibling such as "<root>2" is not accepted
             // as inside the root.
             if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) return null;
@@ -351,7 +351,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             string[] files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
             foreach (string f in files)
             {
-                string rel0 = f.Substring(folder.Length).TrimStart('\\');
+                string rel0 = f.Substring(folder.Length).TrimStart('\\', '/').Replace(Path.DirectorySeparatorChar, '\\');
                 // Besides Skip, anything under a folder whose name starts with "." is excluded.
                 // This covers .objects, .backup_trash and similar folders.
                 if (Skip(f) || rel0.StartsWith(".") || rel0.IndexOf("\\.") >= 0) continue;
@@ -821,7 +821,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 bool removed = tombs.Remove(rel);
                 // Re-adding a path also drops "D:" tombstones of every ancestor directory.
                 // Otherwise clients would keep deleting the parent folder.
-                for (string p = Path.GetDirectoryName(rel); !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p))
+                for (string p = ParentOf(rel); !string.IsNullOrEmpty(p); p = ParentOf(p))
                     if (tombs.Remove("D:" + p)) removed = true;
                 if (removed) SaveTombs(task, tombs);
             }
@@ -937,11 +937,11 @@ namespace ShortcutToolkit.Tools.BackupTool
                 // 仍有文件的目录
                 HashSet<string> liveDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string k in cur.Keys)
-                    for (string d = Path.GetDirectoryName(k); !string.IsNullOrEmpty(d); d = Path.GetDirectoryName(d)) liveDirs.Add(d);
+                    for (string d = ParentOf(k); !string.IsNullOrEmpty(d); d = ParentOf(d)) liveDirs.Add(d);
                 // 每个消失文件最近的一级已整体消失的目录
                 HashSet<string> goneDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string k in gone)
-                    for (string d = Path.GetDirectoryName(k); !string.IsNullOrEmpty(d); d = Path.GetDirectoryName(d))
+                    for (string d = ParentOf(k); !string.IsNullOrEmpty(d); d = ParentOf(d))
                         if (!liveDirs.Contains(d)) { goneDirs.Add(d); break; }
                 // 只保留不被其它消失目录包含的目录
                 HashSet<string> topDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -978,6 +978,13 @@ namespace ShortcutToolkit.Tools.BackupTool
                 if (overLimit)
                     Logger.Warn("另有 " + loose.Count + " 个散落文件一次消失，超过阈值 " + TombDiffLimit + "，已暂存为「待确认删除批次」(.backup_pending.dat)；在服务端确认后才会广播客户端跟随删除，确认前不会误删。");
             }
+        }
+
+        // 相对路径（'\\' 分隔）的上一级目录；Windows 上即 Path.GetDirectoryName
+        private static string ParentOf(string rel)
+        {
+            string d = Path.GetDirectoryName(rel.Replace('\\', Path.DirectorySeparatorChar));
+            return d == null ? null : d.Replace(Path.DirectorySeparatorChar, '\\');
         }
 
         // 删除到同目录下的 .backup_trash（文件名追加时间戳），不直接删除
@@ -1662,7 +1669,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 string name = Path.GetFileName(full);
                 if (name.StartsWith(".") || name.StartsWith("~$")) return false;
                 if (Skip(full)) return false;
-                string low = full.ToLowerInvariant();
+                string low = full.Replace(Path.DirectorySeparatorChar, '\\').ToLowerInvariant();
                 if (low.IndexOf("\\.objects\\", StringComparison.Ordinal) >= 0) return false;
                 if (low.IndexOf("\\.backup_trash\\", StringComparison.Ordinal) >= 0) return false;
                 if (low.IndexOf("\\.backup_conflict\\", StringComparison.Ordinal) >= 0) return false;
@@ -1882,7 +1889,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     {
                         // The check matches the exact path or any path under a recently deleted
                         // directory. The comparison uses full paths built from the task root.
-                        if (string.Equals(usr, kv.Key, StringComparison.OrdinalIgnoreCase) || usr.StartsWith(kv.Key + "\\", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(usr, kv.Key, StringComparison.OrdinalIgnoreCase) || usr.StartsWith(kv.Key + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
                             matched = true;
                             if (contentMtime <= kv.Value + 2) return true;

@@ -529,7 +529,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             }
             // The confirmation lists at most 8 names. With 12 picks it shows the first 8 followed
             // by "…".
-            string preview = Net35.Join("\n", new object[] { names.ToArray(), 0, Math.Min(8, names.Count) });
+            string preview = Net35.Join("\n", names.ToArray(), 0, Math.Min(8, names.Count));
             if (names.Count > 8) { preview += "\n…"; }
             if (MessageBox.Show("确认删除以下 " + picks.Count + " 项？\n\n" + preview
                 + "\n\n勾选顶层任务目录将删除整个目录（含所有子项）。"
