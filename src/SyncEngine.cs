@@ -147,7 +147,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 {
                     if (running)
                     {
-                        status("连接服务器失败：" + e.Message + "（" + intervalSeconds + " 秒后重试）");
+                        try { status("连接服务器失败：" + e.Message + "（" + intervalSeconds + " 秒后重试）"); } catch { }
                         Logger.Warn("同步周期失败: " + e.Message);
                     }
                 }

@@ -20,7 +20,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             Label head = new Label { Text = "发现新版本 " + version, Font = Net35.UIFont(13f, FontStyle.Bold), ForeColor = Color.FromArgb(37, 99, 235) };
             head.SetBounds(20, 16, 420, 30);
             Controls.Add(head);
-            TextBox notes = new TextBox { Text = Net35.IsWhite(releaseNotes) ? "（无更新说明）" : releaseNotes, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.FromArgb(248, 250, 252) };
+            TextBox notes = new TextBox { Text = Net35.IsWhite(releaseNotes) ? "（无更新说明）" : releaseNotes, Multiline = true, ReadOnly = true, TabStop = false, ScrollBars = ScrollBars.Vertical, BackColor = Color.FromArgb(248, 250, 252) };
             notes.SetBounds(20, 54, 420, 180);
             Controls.Add(notes);
             Button update = new Button { Text = "立即更新", DialogResult = DialogResult.Yes, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(37, 99, 235), ForeColor = Color.White };
