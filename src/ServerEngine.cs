@@ -317,7 +317,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             if (t == null) return null;
             string full = Path.GetFullPath(Net35.Combine(root, t));
             string rootFull = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            // The root prefix ends in a backslash, so a sibling such as "<root>2" is not accepted
+            // The root prefix ends in a separator, so a sibling such as "<root>2" is not accepted
             // as inside the root.
             if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) return null;
             return full;

@@ -336,21 +336,19 @@ namespace ShortcutToolkit.Tools.BackupTool
                 {
                     state.RemovePrefix(rel.Length == 0 ? "" : rel + "\\");
                     if (!Directory.Exists(full)) return false;
-                    Directory.Move(full, TrashPath(full));
+                    Directory.Move(full, SideCopy(full, ".backup_trash"));
                 }
                 else
                 {
                     if (!File.Exists(full) || Util.Unix(File.GetLastWriteTimeUtc(full)) > when + 2) return false;
                     state.Remove(rel);
-                    File.Move(full, TrashPath(full));
+                    File.Move(full, SideCopy(full, ".backup_trash"));
                 }
                 Logger.Info("跟随服务端删除，已移入 .backup_trash: " + full);
                 return true;
             }
             catch (Exception e) { Logger.Warn("跟随删除失败: " + full + " " + e.Message); return false; }
         }
-
-        private static string TrashPath(string full) { return SideCopy(full, ".backup_trash"); }
 
         private static string SideCopy(string full, string folder)
         {
