@@ -565,7 +565,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         }
 
         // 读取文件整体内容哈希（64 个小写十六进制）；文件不存在或读取失败返回 null
-        private static string FileHash(string path)
+        internal static string FileHash(string path)
         {
             try { using (SHA256 sha = SHA256.Create()) using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) return Util.Hex(sha.ComputeHash(fs)); }
             catch { return null; }

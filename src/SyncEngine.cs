@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -382,7 +381,10 @@ namespace ShortcutToolkit.Tools.BackupTool
                             {
                                 lock (n) n.Failed++;
                                 Logger.Warn("传输失败: " + e.Message);
-                                if (e is IOException || e is SocketException) { c.Dispose(); c = Connect(push); c.Expect("USE " + Util.B64(t.RemotePath), "OK"); }
+                                // 出错后这条连接的应答可能已错位：换一条新连接继续
+                                Close(c); c = null;
+                                c = Connect(push);
+                                c.Expect("USE " + Util.B64(t.RemotePath), "OK");
                             }
                             progress(Interlocked.Increment(ref done), total);
                         }
@@ -413,7 +415,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 c.CopyTo(fs, size - start);
             }
             string[] sh = c.Line("HASH " + b64).Split(' ');
-            if (sh[0] != "HASH" || !string.Equals(sh[1], FileHash(tmp), StringComparison.OrdinalIgnoreCase))
+            if (sh[0] != "HASH" || !string.Equals(sh[1], ServerEngine.FileHash(tmp), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(tmp);
                 c.Line("BADHASH " + b64);
@@ -443,7 +445,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             FileInfo fi = new FileInfo(full);
             double lm = Util.Unix(fi.LastWriteTimeUtc);
-            string r = c.Line("DEDUP " + Util.B64(rel) + " " + FileHash(full) + " " + fi.Length.ToString(CultureInfo.InvariantCulture) + " " + lm.ToString("R", CultureInfo.InvariantCulture));
+            string r = c.Line("DEDUP " + Util.B64(rel) + " " + ServerEngine.FileHash(full) + " " + fi.Length.ToString(CultureInfo.InvariantCulture) + " " + lm.ToString("R", CultureInfo.InvariantCulture));
             if (r.StartsWith("NEED "))
             {
                 c.SendFile(full, long.Parse(r.Substring(5), CultureInfo.InvariantCulture), fi.Length);
@@ -470,7 +472,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             {
                 FileInfo fi = new FileInfo(Net35.Combine(localRoot, rel));
                 files.Add(fi);
-                lines.Add(Util.B64(rel) + "|" + FileHash(fi.FullName) + "|" + fi.Length.ToString(CultureInfo.InvariantCulture) + "|" + Util.Unix(fi.LastWriteTimeUtc).ToString("R", CultureInfo.InvariantCulture));
+                lines.Add(Util.B64(rel) + "|" + ServerEngine.FileHash(fi.FullName) + "|" + fi.Length.ToString(CultureInfo.InvariantCulture) + "|" + Util.Unix(fi.LastWriteTimeUtc).ToString("R", CultureInfo.InvariantCulture));
             }
             c.Send("BATCHB " + rels.Count.ToString(CultureInfo.InvariantCulture));
             foreach (string l in lines) c.Send(l);
@@ -489,13 +491,6 @@ namespace ShortcutToolkit.Tools.BackupTool
                 string reply = answers[i] == "DEL" ? "DEL" : failed.Contains(b64) ? "FAILED" : "OK";
                 if (!Uploaded(reply, rels[i], Util.Unix(files[i].LastWriteTimeUtc), state, n)) { lock (n) n.Failed++; }
             }
-        }
-
-        private static string FileHash(string path)
-        {
-            using (SHA256 sha = SHA256.Create())
-            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                return Util.Hex(sha.ComputeHash(fs));
         }
 
         // 一条已鉴权的连接：按行收发命令，原始字节收发文件
