@@ -500,6 +500,8 @@ namespace ShortcutToolkit.Tools.BackupTool
                 toggle.SetBounds(572, 8, 70, 30);
                 connPanel.Controls.Add(pushBtn);
                 pushBtn.SetBounds(652, 8, 90, 30);
+                connPanel.Controls.Add(helpBtn);
+                helpBtn.SetBounds(617, 44, 125, 32);
                 actHint.Visible = false;
                 policyInfo = new Label();
                 policyInfo.Visible = false;

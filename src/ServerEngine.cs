@@ -516,10 +516,11 @@ namespace ShortcutToolkit.Tools.BackupTool
                         string m = p > 0 ? kv.Key.Substring(0, p) : kv.Key;
                         string tn = p > 0 ? kv.Key.Substring(p + 1) : "";
                         machines.Add(m);
-                        // A machine counts as caught up when its last cycle for that task is at
-                        // most 2 s before the deletion time. For example, a cycle at 998 is still
-                        // accepted for a deletion at 1000.
-                        if (string.Equals(tn, taskName, StringComparison.OrdinalIgnoreCase) && kv.Value + 2 >= ts) recent.Add(m);
+                        // A machine counts as caught up when its last cycle for that task, or for
+                        // the whole store (""), which covers every deletion, is at most 2 s before
+                        // the deletion time. For example, a cycle at 998 is still accepted for a
+                        // deletion at 1000.
+                        if ((tn.Length == 0 || string.Equals(tn, taskName, StringComparison.OrdinalIgnoreCase)) && kv.Value + 2 >= ts) recent.Add(m);
                     }
                 }
                 foreach (string m in machines) if (!recent.Contains(m)) behind.Add(m); // 未在删除之后的已有效周期 = 尚未跟上
@@ -1755,6 +1756,11 @@ namespace ShortcutToolkit.Tools.BackupTool
                     // index, which turns manual deletions into tombstones.
                     if (!Path.GetFileName(t).StartsWith(".")) GetList(t, true); // 以点开头的内部目录不参与巡检
                 }
+                // 整端索引有客户端用过时也一并刷新，否则其版本不再变化，整端客户端收不到新增与修改
+                string whole = TaskRoot("<ROOT>");
+                bool used;
+                lock (indexLock) used = fileIndex.ContainsKey(whole);
+                if (used && running) GetList(whole, true);
             }
             catch { }
         }

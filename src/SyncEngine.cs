@@ -113,7 +113,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     w.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size;
                     FileSystemEventHandler h = (s, e) => { if (!ServerEngine.Skip(e.FullPath) && e.FullPath.IndexOf(Path.DirectorySeparatorChar + ".") < 0) wake.Set(); };
                     w.Changed += h; w.Created += h; w.Deleted += h;
-                    w.Renamed += (s, e) => wake.Set();
+                    w.Renamed += (s, e) => h(s, e);
                     w.EnableRaisingEvents = true;
                     watchers.Add(w);
                 }

@@ -62,9 +62,9 @@ namespace BackupTool.Tests
 
         public static string At(string dir, string rel) { return Path.Combine(dir, rel.Replace('\\', Path.DirectorySeparatorChar)); }
 
-        public SyncEngine Client(List<SyncTask> tasks, bool deleteSync = false)
+        public SyncEngine Client(List<SyncTask> tasks, bool deleteSync = false, int interval = 1)
         {
-            SyncEngine e = new SyncEngine("127.0.0.1", Port, Key, 1, deleteSync, 2, tasks,
+            SyncEngine e = new SyncEngine("127.0.0.1", Port, Key, interval, deleteSync, 2, tasks,
                 s => { lock (Statuses) { Statuses.Add(s); Monitor.PulseAll(Statuses); } }, (d, t) => { }, (l, c) => { });
             engines.Add(e);
             return e;

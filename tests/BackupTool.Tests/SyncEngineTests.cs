@@ -133,7 +133,46 @@ namespace BackupTool.Tests
         }
 
         [Fact]
-        public void RestartResumesFromSavedStateAndReportsTheClientCaughtUp()
+        public void TheLoopRestsUntilTheIntervalUnlessALocalFileChanges()
+        {
+            using (Harness h = new Harness())
+            {
+                Harness.Put(h.Root, "docs\\a.txt", "a");
+                h.StartServer();
+                List<SyncTask> tasks = h.Task("docs");
+                h.SyncOnce(tasks);
+                SyncEngine e = h.Client(tasks, interval: 300);
+                Assert.Contains("下载 0", h.WaitCycles(1, e.Start));
+                int before;
+                lock (h.Statuses) before = h.Statuses.Count;
+                System.Threading.Thread.Sleep(6000);
+                lock (h.Statuses) Assert.Equal(before, h.Statuses.Count);
+                File.Move(Harness.At(tasks[0].LocalPath, "a.txt"), Harness.At(tasks[0].LocalPath, "b.txt"));
+                Harness.WaitFor(() => { lock (h.Statuses) return h.Statuses.Count > before; }, 15);
+            }
+        }
+
+        [Fact]
+        public void AWholeStoreTaskReceivesFilesAddedOnTheServerAfterItsFirstListing()
+        {
+            using (Harness h = new Harness())
+            {
+                Harness.Put(h.Root, "docs\\a.txt", "a");
+                h.StartServer();
+                List<SyncTask> tasks = h.Task(SyncTask.RootToken);
+                h.WaitCycles(1, h.Client(tasks).Start);
+                Assert.Equal("a", Read(h.Local, "docs\\a.txt"));
+                // Moved into docs by hand from a folder that is not synced.
+                string incoming = Harness.Put(h.Root, ".incoming\\b.txt", "b");
+                File.Move(incoming, Harness.At(h.Root, "docs\\b.txt"));
+                Harness.WaitFor(() => File.Exists(Harness.At(h.Local, "docs\\b.txt")));
+            }
+        }
+
+        [Theory]
+        [InlineData("docs")]
+        [InlineData(SyncTask.RootToken)]
+        public void RestartResumesFromSavedStateAndReportsTheClientCaughtUp(string remote)
         {
             using (Harness h = new Harness())
             {
@@ -141,7 +180,7 @@ namespace BackupTool.Tests
                 Harness.Put(h.Root, "docs\\b.txt", "b");
                 Harness.Put(h.Root, "docs\\c.txt", "c");
                 h.StartServer();
-                List<SyncTask> tasks = h.Task("docs");
+                List<SyncTask> tasks = h.Task(remote);
                 Assert.Contains("下载 3", h.SyncOnce(tasks));
                 System.Threading.Thread.Sleep(2500);
                 double deletedAt = Util.Unix(DateTime.UtcNow);
