@@ -1758,9 +1758,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 }
                 // 整端索引有客户端用过时也一并刷新，否则其版本不再变化，整端客户端收不到新增与修改
                 string whole = TaskRoot("<ROOT>");
-                bool used;
-                lock (indexLock) used = fileIndex.ContainsKey(whole);
-                if (used && running) GetList(whole, true);
+                lock (indexLock) if (running && fileIndex.ContainsKey(whole)) GetList(whole, true);
             }
             catch { }
         }
