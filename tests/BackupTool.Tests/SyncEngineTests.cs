@@ -158,12 +158,12 @@ namespace BackupTool.Tests
             using (Harness h = new Harness())
             {
                 Harness.Put(h.Root, "docs\\a.txt", "a");
+                // Staged in a folder that is not synced (and already watched), then moved into docs by hand.
+                string incoming = Harness.Put(h.Root, ".incoming\\b.txt", "b");
                 h.StartServer();
                 List<SyncTask> tasks = h.Task(SyncTask.RootToken);
                 h.WaitCycles(1, h.Client(tasks).Start);
                 Assert.Equal("a", Read(h.Local, "docs\\a.txt"));
-                // Moved into docs by hand from a folder that is not synced.
-                string incoming = Harness.Put(h.Root, ".incoming\\b.txt", "b");
                 File.Move(incoming, Harness.At(h.Root, "docs\\b.txt"));
                 Harness.WaitFor(() => File.Exists(Harness.At(h.Local, "docs\\b.txt")));
             }
