@@ -19,7 +19,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         public const string ToolName = "备份工具";
 
         private static string _version, _website, _title, _content, _copyright, _contact;
-        private static bool _resolved;
+        private static volatile bool _resolved;
 
         public static string SanitizeDomain(string value)
         {
@@ -75,8 +75,9 @@ namespace ShortcutToolkit.Tools.BackupTool
         }
 
         /// <summary>
-        /// This uses double-checked locking. _resolved is set before the file is read, so a failed
-        /// read is never retried and the defaults stay in place.
+        /// This uses double-checked locking. _resolved is set only once every value is in place,
+        /// so no other thread reads them unset; a failed read is never retried and the defaults
+        /// stay in place.
         /// </summary>
         private static void ResolveOnce()
         {
@@ -84,7 +85,6 @@ namespace ShortcutToolkit.Tools.BackupTool
             lock (SyncRoot)
             {
                 if (_resolved) return;
-                _resolved = true;
                 string v = DefaultVersion, w = DefaultWebsite, t = "备份工具 · 快捷工具包", c = "";
                 string cr = "赤月网络 www.privenia.com";
                 string qq = DefaultContact;
@@ -143,6 +143,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 _content = c;
                 _copyright = cr;
                 _contact = qq;
+                _resolved = true;
             }
         }
 
@@ -215,17 +216,17 @@ namespace ShortcutToolkit.Tools.BackupTool
                     string key = line.Substring(0, idx);
                     string val = line.Substring(idx + 1);
                     if (key == "ServerIp") ip = val;
-                    else if (key == "Port") int.TryParse(val, out port);
+                    else if (key == "Port") { int n; if (int.TryParse(val, out n)) port = n; }
                     else if (key == "Secret")
                     {
                         // 保存时会加密，这里读取前先解密；兼容旧版明文配置。
                         string s = Util.DecryptSecret(val);
                         if (!Net35.IsWhite(s)) secret = s;
                     }
-                    else if (key == "Interval") int.TryParse(val, out interval);
+                    else if (key == "Interval") { int n; if (int.TryParse(val, out n)) interval = n; }
                     else if (key == "Startup") startup = (val == "1");
                     else if (key == "DeleteSync") deleteSync = (val == "1");
-                    else if (key == "Concurrency") int.TryParse(val, out concurrency);
+                    else if (key == "Concurrency") { int n; if (int.TryParse(val, out n)) concurrency = n; }
                     else if (key == "Task")
                     {
                         // The line is split on '|', so a path containing '|' gives more than two
@@ -312,7 +313,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     string key = line.Substring(0, idx);
                     string val = line.Substring(idx + 1);
                     if (key == "Folder") folder = val;
-                    else if (key == "Port") int.TryParse(val, out port);
+                    else if (key == "Port") { int n; if (int.TryParse(val, out n)) port = n; }
                     else if (key == "Secret")
                     {
                         // 保存时会加密，这里读取前先解密；兼容旧版明文配置。

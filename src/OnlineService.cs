@@ -410,6 +410,8 @@ namespace ShortcutToolkit.Tools.BackupTool
                 if (!Net35.IsWhite(primary)) candidates.Add(primary);
                 if (!Net35.IsWhite(directDownload) && !candidates.Contains(directDownload)) candidates.Add(directDownload);
                 if (candidates.Count == 0) throw new InvalidOperationException("云端没有提供更新下载地址。");
+                // 没有 SHA-256 就无法校验下载到的程序，不予安装
+                if (Net35.IsWhite(update.Sha256)) throw new InvalidOperationException("云端没有提供更新包的 SHA-256，无法校验。");
 
                 UpdateLog("开始自动更新 " + update.Version + " 候选地址=" + string.Join(" , ", candidates.ToArray()));
                 string sourceUsed = DownloadWithProgress(owner, candidates, newExe, update.Sha256, update.Version);

@@ -80,7 +80,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         private const int ChangeLogLimit = 50000;
         private readonly Dictionary<string, bool> changeLogTruncated = new Dictionary<string, bool>();
         private long IndexVersion(string task) { lock (indexLock) { long v; return indexVer.TryGetValue(task ?? "", out v) ? v : 0L; } }
-        private void BumpIndexVer(string task) { lock (indexLock) { long v; indexVer.TryGetValue(task ?? "", out v); indexVer[task ?? ""] = v + 1; } }
+        private void BumpIndexVer(string task) { lock (indexLock) { long v; if (!indexVer.TryGetValue(task ?? "", out v)) v = verBase; indexVer[task ?? ""] = v + 1; } }
         private void LogChange(string task, string rel, long size, double mt, bool deleted)
         {
             lock (indexLock)
@@ -88,7 +88,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 string key = task ?? "";
                 // The version bump and the log append happen under the same lock, so log versions
                 // are contiguous and increase by exactly one.
-                long v; indexVer.TryGetValue(key, out v); v += 1; indexVer[key] = v;
+                long v; if (!indexVer.TryGetValue(key, out v)) v = verBase; v += 1; indexVer[key] = v;
                 List<Tuple<long, string, long, double, bool>> log;
                 if (!changeLog.TryGetValue(key, out log)) { log = new List<Tuple<long, string, long, double, bool>>(); changeLog[key] = log; }
                 log.Add(new Tuple<long, string, long, double, bool>(v, rel, size, mt, deleted));
@@ -103,6 +103,8 @@ namespace ShortcutToolkit.Tools.BackupTool
         private const double IndexRefreshSeconds = 300;
         // 索引代数：索引内容发生变化时自增，客户端 LISTV 带上它来增量拉取（见上方变更日志逻辑）
         private readonly Dictionary<string, long> indexVer = new Dictionary<string, long>();
+        // 本次运行的代数起点（启动时刻）：重启后的代数高于上次运行的任何代数，客户端手里的旧代数不会被误判为 UNCHANGED
+        private readonly long verBase = DateTime.UtcNow.Ticks;
 
         // --- 服务端统一排除规则文件：<唯一根目录>\.backup_exclude.txt ---
         // 所有客户端每个周期自动拉取并叠加到本地规则之上，新规则无需逐台配置。
@@ -820,12 +822,40 @@ namespace ShortcutToolkit.Tools.BackupTool
             {
                 Dictionary<string, double> tombs = LoadTombs(task);
                 bool removed = tombs.Remove(rel);
-                // Re-adding a path also drops "D:" tombstones of every ancestor directory.
-                // Otherwise clients would keep deleting the parent folder.
+                // Re-adding a path also drops "D:" tombstones of every ancestor directory, the
+                // task's own "D:" among them. Otherwise clients would keep deleting the parent
+                // folder.
                 for (string p = ParentOf(rel); !string.IsNullOrEmpty(p); p = ParentOf(p))
                     if (tombs.Remove("D:" + p)) removed = true;
+                if (tombs.Remove("D:")) removed = true;
                 if (removed) SaveTombs(task, tombs);
             }
+        }
+
+        // 服务端删除失败时撤回 AddTomb 刚写下的这一条墓碑与删除记录（文件仍在，不能让客户端跟随删除）
+        private void UndoTomb(string task, string tomb)
+        {
+            lock (tombLock)
+            {
+                Dictionary<string, double> tombs = LoadTombs(task);
+                if (tombs.Remove(tomb)) SaveTombs(task, tombs);
+            }
+            try
+            {
+                // The record AddTomb appended ends in "|type|taskName\rel"; the last such line is
+                // removed.
+                bool isDir = tomb.StartsWith("D:");
+                string taskName = IsWholeTree(task) || string.IsNullOrEmpty(task) ? "" : Path.GetFileName(task.TrimEnd('\\', '/')) + "\\";
+                string tail = "|" + (isDir ? "D" : "F") + "|" + taskName + (isDir ? tomb.Substring(2) : tomb);
+                lock (deletionLock)
+                {
+                    string logPath = Net35.Combine(root, DeletionsFile);
+                    List<string> lines = new List<string>(File.ReadAllLines(logPath));
+                    int last = lines.FindLastIndex(l => l.EndsWith(tail, StringComparison.OrdinalIgnoreCase));
+                    if (last >= 0) { lines.RemoveAt(last); Net35.WriteAllLines(logPath, lines); }
+                }
+            }
+            catch (Exception ex) { Logger.Warn("撤回删除记录失败: " + tomb + " " + ex.Message); }
         }
 
         // 路径被重新添加后调用：解除该路径相关的墓碑与删除记录，
@@ -847,9 +877,11 @@ namespace ShortcutToolkit.Tools.BackupTool
                         string[] f = l.Split('|');
                         if (f.Length < 3) return false;
                         string r = Net35.Join("|", f, 2, f.Length - 2).TrimEnd('\\', '/');
-                        // This removes the record for the exact path and every record beneath it.
-                        // Matching is case-insensitive and ignores trailing slashes.
-                        return string.Equals(r, full, StringComparison.OrdinalIgnoreCase) || r.StartsWith(full + "\\", StringComparison.OrdinalIgnoreCase);
+                        // This removes the record for the exact path, every record beneath it and
+                        // the folder records of its ancestors, which GetTombMap would otherwise
+                        // send again. Matching is case-insensitive and ignores trailing slashes.
+                        return string.Equals(r, full, StringComparison.OrdinalIgnoreCase) || r.StartsWith(full + "\\", StringComparison.OrdinalIgnoreCase)
+                            || (f[1] == "D" && full.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase));
                     });
                     if (removed > 0) { Net35.WriteAllLines(logPath, lines); Logger.Info("已解除删除记录 " + removed + " 条（该路径重新添加）: " + full); }
                 }
@@ -1011,12 +1043,12 @@ namespace ShortcutToolkit.Tools.BackupTool
                 return false;
             }
         }
-        private void DeleteToTrash(string path)
+        private bool DeleteToTrash(string path)
         {
             string moved;
-            MoveFileToTrash(path, out moved);
+            return MoveFileToTrash(path, out moved);
         }
-        private void DeleteToTrashDir(string path)
+        private bool DeleteToTrashDir(string path)
         {
             try
             {
@@ -1028,8 +1060,9 @@ namespace ShortcutToolkit.Tools.BackupTool
                 string dest = Net35.Combine(trash, name);
                 if (Directory.Exists(path)) Directory.Move(path, dest);
                 Logger.Info("服务端目录删除到回收站: " + path);
+                return true;
             }
-            catch (Exception e) { Logger.Error("服务端目录删除失败: " + path, e); }
+            catch (Exception e) { Logger.Error("服务端目录删除失败: " + path, e); return false; }
         }
 
         // 单个客户端连接：鉴权后循环处理命令，直到 QUIT、断开或服务停止
@@ -1172,7 +1205,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                                 }
                                 try { DedupUpload(s, task, rel, hash, size, mt, reAdd); }
                                 catch (IOException) { throw; }
-                                catch (Exception e) { Logger.Error("去重接收异常: " + rel, e); Send(s, "ERROR"); }
+                                catch (Exception e) { Logger.Error("去重接收异常: " + rel, e); Send(s, "ERROR"); return; } // 未读完的文件字节不能当命令读
                             }
                         }
                         else if (cmd.StartsWith("UPLOAD "))
@@ -1229,7 +1262,9 @@ namespace ShortcutToolkit.Tools.BackupTool
                                     Logger.Info("服务端接收文件: " + rel + " (" + size + "B)");
                                     Send(s, "OK");
                                 }
-                                catch { Send(s, "ERROR IO"); }
+                                // The body may still be in the stream, where it would be read as
+                                // commands, so the connection ends here.
+                                catch { Send(s, "ERROR IO"); return; }
                             }
                         }
                         else if (cmd.StartsWith("BADHASH "))
@@ -1278,20 +1313,20 @@ namespace ShortcutToolkit.Tools.BackupTool
                                 // A missing file is recorded as a directory tombstone, even if the
                                 // path does not exist at all.
                                 string tomb = File.Exists(full) ? rel : "D:" + rel;
-                                // The tombstone is written before the file is moved. If the move
-                                // then fails, the tombstone is cleared again so the two stay
-                                // consistent.
+                                // The tombstone is written before the file or folder is moved. If
+                                // the move then fails, the tombstone and its deletion record are
+                                // taken back so the two stay consistent.
                                 if (!AddTomb(task, tomb)) { Send(s, "ERROR TOMBSTONE_IO"); continue; }
                                 if (File.Exists(full))
                                 {
                                     string moved;
-                                    if (!MoveFileToTrash(full, out moved)) { ClearTomb(task, tomb); Send(s, "ERROR IO"); continue; }
+                                    if (!MoveFileToTrash(full, out moved)) { UndoTomb(task, tomb); Send(s, "ERROR IO"); continue; }
                                     RemoveIndex(task, rel);
                                     Send(s, "OK");
                                 }
                                 else if (Directory.Exists(full))
                                 {
-                                    DeleteToTrashDir(full);
+                                    if (!DeleteToTrashDir(full)) { UndoTomb(task, tomb); Send(s, "ERROR IO"); continue; }
                                     RemoveIndexDir(task, rel);
                                     Send(s, "OK");
                                 }
@@ -1362,22 +1397,26 @@ namespace ShortcutToolkit.Tools.BackupTool
                             catch { Send(s, "ERROR IO"); continue; }
                             // 每项处理方式：0=LINK（对象已在库） 1=DATA（需接收） 2=DEL（已删除，拒收）
                             int[] action = new int[count];
+                            // 新内容重新加入已删除路径时，发布后解除其删除（同 UPLOAD/DEDUP 的 reAdd）
+                            bool[] reAdd = new bool[count];
                             for (int i = 0; i < count; i++)
                             {
                                 bool blocked;
                                 lock (GetPathLock(task, rels[i]))
                                 {
-                                    bool matched;
                                     // The path lock is held only for the deletion check. Linking
                                     // happens later under a second acquisition, so the check and
                                     // the write are not atomic.
-                                    blocked = DeletionBlocks(task, rels[i], mtimes[i], out matched);
+                                    blocked = DeletionBlocks(task, rels[i], mtimes[i], out reAdd[i]);
                                 }
                                 if (blocked) { action[i] = 2; Send(s, "DEL"); }
                                 else
                                 {
                                     string obj = ObjectsPath(hashes[i]);
-                                    bool have = File.Exists(obj) && new FileInfo(obj).Length == sizes[i] && ObjectIntact(hashes[i]);
+                                    bool have;
+                                    // The check may delete a damaged object, so it runs under the
+                                    // object's lock like every other writer of it.
+                                    lock (GetObjLock(hashes[i])) have = File.Exists(obj) && new FileInfo(obj).Length == sizes[i] && ObjectIntact(hashes[i]);
                                     action[i] = have ? 0 : 1;
                                     Send(s, have ? "LINK" : "DATA");
                                 }
@@ -1391,6 +1430,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                                 string hash = hashes[i];
                                 string part = PartFile(hash);
                                 string obj = ObjectsPath(hash);
+                                bool received = false;
                                 try
                                 {
                                     lock (GetObjLock(hash))
@@ -1410,6 +1450,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                                                 remain -= r;
                                             }
                                         }
+                                        received = true;
                                         if (!string.Equals(FileHash(part), hash, StringComparison.OrdinalIgnoreCase))
                                         {
                                             try { File.Delete(part); } catch { }
@@ -1429,6 +1470,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                                         if (!LinkObject(obj, target)) { failed.Add(rels[i]); continue; }
                                         File.SetLastWriteTimeUtc(target, Util.FromUnix(mtimes[i]));
                                         UpdateIndex(task, rels[i], sizes[i], mtimes[i]);
+                                        if (reAdd[i]) ReleaseDeletion(task, rels[i]);
                                     }
                                     done++;
                                 }
@@ -1436,6 +1478,9 @@ namespace ShortcutToolkit.Tools.BackupTool
                                 {
                                     Logger.Error("批量接收失败: " + rels[i], e);
                                     failed.Add(rels[i]);
+                                    // An item whose body was not read whole would shift every
+                                    // later body, so the connection ends here.
+                                    if (!received) return;
                                 }
                             }
                             // LINK items are published only after all DATA bodies have been read,
@@ -1453,6 +1498,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                                             if (!LinkObject(ObjectsPath(hashes[i]), target)) { failed.Add(rels[i]); continue; }
                                             File.SetLastWriteTimeUtc(target, Util.FromUnix(mtimes[i]));
                                             UpdateIndex(task, rels[i], sizes[i], mtimes[i]);
+                                            if (reAdd[i]) ReleaseDeletion(task, rels[i]);
                                         }
                                         done++;
                                     }
@@ -1489,9 +1535,9 @@ namespace ShortcutToolkit.Tools.BackupTool
                                 indexVer.TryGetValue(task, out ver);
                                 changeLog.TryGetValue(task, out log);
                             }
-                            // known stays -1 when it fails to parse and versions are never
-                            // negative, so a bad argument never yields UNCHANGED.
-                            if (known >= 0 && known == ver)
+                            // known stays -1 when it fails to parse, and 0 is the version of a
+                            // task not scanned yet, so neither yields UNCHANGED.
+                            if (known > 0 && known == ver)
                             {
                                 Send(s, "UNCHANGED " + ver.ToString(CultureInfo.InvariantCulture));
                                 continue;
@@ -1521,12 +1567,15 @@ namespace ShortcutToolkit.Tools.BackupTool
                             }
                             else
                             {
-                                string[] entries = GetList(task);
+                                string[] entries;
                                 lock (indexLock)
                                 {
-                                    // After a full listing the log is emptied and the truncation
-                                    // flag cleared. Later LISTV calls that quote this version can
-                                    // then get deltas from the records appended after it.
+                                    // The listing, the log clear and the version are taken under
+                                    // one lock, so no upload can fall between them. After a full
+                                    // listing the log is emptied and the truncation flag cleared.
+                                    // Later LISTV calls that quote this version can then get
+                                    // deltas from the records appended after it.
+                                    entries = GetList(task);
                                     if (changeLog.ContainsKey(task)) changeLog[task].Clear();
                                     changeLogTruncated[task] = false;
                                     indexVer.TryGetValue(task, out ver);
@@ -1940,9 +1989,12 @@ namespace ShortcutToolkit.Tools.BackupTool
             string relIn = p.IndexOf('\\') < 0 ? "" : p.Substring(p.IndexOf('\\') + 1);
             string abs = relIn.Length == 0 ? tr : Net35.Combine(tr, relIn);
             // 整个任务目录：移入回收站并记目录墓碑
-            if (relIn.Length == 0) { if (Directory.Exists(abs)) { DeleteToTrashDir(abs); RemoveIndexDir(tr, ""); AddTomb(tr, "D:"); Logger.Info("删除管理界面删除整个任务目录: " + task); } return; }
-            if (isDir) { if (Directory.Exists(abs)) { DeleteToTrashDir(abs); RemoveIndexDir(tr, relIn); AddTomb(tr, "D:" + relIn); Logger.Info("删除管理界面删除目录: " + p); } return; }
-            if (File.Exists(abs)) { DeleteToTrash(abs); RemoveIndex(tr, relIn); AddTomb(tr, relIn); Logger.Info("删除管理界面删除文件: " + p); }
+            // A move that fails throws, so no tombstone is written and the dialog counts no deletion.
+            // The task's own tombstone file has gone with the folder, so the task is recorded as
+            // deleted in the root's deletion records alone, which GetTombMap and USE read.
+            if (relIn.Length == 0) { if (Directory.Exists(abs)) { if (!DeleteToTrashDir(abs)) throw new IOException("移入回收站失败: " + p); RemoveIndexDir(tr, ""); LogDeletion("D:", tr); Logger.Info("删除管理界面删除整个任务目录: " + task); } return; }
+            if (isDir) { if (Directory.Exists(abs)) { if (!DeleteToTrashDir(abs)) throw new IOException("移入回收站失败: " + p); RemoveIndexDir(tr, relIn); AddTomb(tr, "D:" + relIn); Logger.Info("删除管理界面删除目录: " + p); } return; }
+            if (File.Exists(abs)) { if (!DeleteToTrash(abs)) throw new IOException("移入回收站失败: " + p); RemoveIndex(tr, relIn); AddTomb(tr, relIn); Logger.Info("删除管理界面删除文件: " + p); }
         }
         // 管理界面手工补记（真正的"补漏"）：只写入删除墓碑 + 删除记录，不碰文件系统
         // 相对路径，正斜杠或反斜杠均可；仅填任务名/第一层路径或留空 = 任务目录级别；任务旁文件请写成 task\文件名。

@@ -359,6 +359,8 @@ namespace ShortcutToolkit.Tools.BackupTool
             }
             catch (Exception ex)
             {
+                // An engine that failed to start is dropped, so the next click starts it again.
+                engine = null;
                 System.Windows.Forms.MessageBox.Show("启动失败：" + ex.Message, Product);
             }
         }

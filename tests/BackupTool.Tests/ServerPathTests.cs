@@ -1,5 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using ShortcutToolkit.Tools.BackupTool;
 using Xunit;
 
 namespace BackupTool.Tests
@@ -62,6 +65,69 @@ namespace BackupTool.Tests
                 int sub = h.Server.LoadDeletions().FindIndex(r => r[2] == "docs\\sub");
                 Assert.True(h.Server.UndoDeletionAt(sub));
                 Assert.Equal(new[] { "a.txt", "pending.txt" }, w.Lines("TOMBS2 0").OrderBy(k => k, System.StringComparer.Ordinal));
+                // A whole top-level folder: clients get "D:" for it, and it is not made again on USE.
+                h.Server.DeleteEntry("pics", true);
+                w.Use("pics");
+                Assert.Equal(new[] { "D:" }, w.Lines("TOMBS2 0"));
+                Assert.False(Directory.Exists(Harness.At(h.Root, "pics")));
+            }
+        }
+
+        [Fact]
+        public void ADeletionWhoseMoveToTrashFailsLeavesNoTombstoneRecordOrIndexGap()
+        {
+            using (Harness h = new Harness(allowPush: true))
+            {
+                Harness.Put(h.Root, "docs\\a.txt", "a");
+                Harness.Put(h.Root, "docs\\sub\\b.txt", "b");
+                // A file where the trash folder would go: no move into it can succeed.
+                File.WriteAllText(Harness.At(h.Root, "docs\\.backup_trash"), "");
+                h.StartServer();
+                using (Wire w = new Wire(h.Port))
+                {
+                    w.Ask("PUSH 1");
+                    w.Use("docs");
+                    w.Lines("LISTV -1");
+                    Assert.Equal("ERROR IO", w.Ask("DELETE " + Util.B64("a.txt")));
+                    Assert.Equal("ERROR IO", w.Ask("DELETE " + Util.B64("sub")));
+                    Assert.Throws<IOException>(() => h.Server.DeleteEntry("docs\\sub", true));
+                    Assert.Empty(w.Lines("TOMBS2 0"));
+                    Assert.Empty(h.Server.LoadDeletions());
+                    Assert.Equal(new[] { "a.txt", "sub\\b.txt" }, w.Lines("LISTV -1").OrderBy(p => p));
+                }
+            }
+        }
+
+        [Fact]
+        public void AnUploadThatCannotBeStoredEndsTheConnectionInsteadOfReadingItsBytesAsCommands()
+        {
+            using (Harness h = new Harness(allowPush: true))
+            {
+                Harness.Put(h.Root, "docs\\a.txt", "a");
+                h.StartServer();
+                // The body "VER\n" would answer as a command if it were left in the stream.
+                string hash = Util.Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("VER\n")));
+                // A folder where the object's part file would go.
+                Directory.CreateDirectory(Path.Combine(h.Root, ".objects", hash + ".part"));
+                string mt = " 4 " + Util.Unix(System.DateTime.UtcNow).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+                string[][] uploads =
+                {
+                    // a.txt is a file, so x.txt has no folder to go in.
+                    new[] { "UPLOAD " + Util.B64("a.txt\\x.txt") + " 0" + mt, "READY 0", "ERROR IO" },
+                    new[] { "DEDUP " + Util.B64("d.txt") + " " + hash + mt, "NEED 0", "ERROR" },
+                    new[] { "BATCHB 1", null, null },
+                };
+                foreach (string[] u in uploads)
+                    using (Wire w = new Wire(h.Port))
+                    {
+                        w.Ask("PUSH 1");
+                        w.Use("docs");
+                        if (u[1] != null) Assert.Equal(u[1], w.Ask(u[0]));
+                        else { w.Send(u[0]); Assert.Equal("DATA", w.Ask(Util.B64("d.txt") + "|" + hash + "|" + mt.Trim().Replace(' ', '|'))); }
+                        w.Send("VER");
+                        if (u[2] != null) Assert.Equal(u[2], w.Read());
+                        Assert.Throws<IOException>(() => w.Read());
+                    }
             }
         }
     }

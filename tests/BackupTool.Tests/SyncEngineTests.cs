@@ -133,6 +133,38 @@ namespace BackupTool.Tests
         }
 
         [Fact]
+        public void APushThatAddsFilesAgainWhereTheServerDeletedThemReleasesThoseDeletions()
+        {
+            using (Harness h = new Harness(allowPush: true))
+            {
+                Harness.Put(h.Root, "docs\\a.txt", "a");
+                Harness.Put(h.Root, "docs\\sub\\b.txt", "b");
+                h.StartServer();
+                List<SyncTask> tasks = h.Task("docs");
+                string local = tasks[0].LocalPath;
+                h.SyncOnce(tasks);
+                h.Server.DeleteEntry("docs\\a.txt", false);
+                h.Server.DeleteEntry("docs\\sub", true);
+                h.Server.AddManualDeletion("docs", true);
+                // One client follows the deletions, then adds both paths again and pushes them.
+                SyncEngine e = h.Client(tasks, interval: 300);
+                h.WaitCycles(1, e.Start);
+                Harness.Put(local, "a.txt", "a again", DateTime.UtcNow.AddMinutes(1));
+                Harness.Put(local, "sub\\c.txt", "c", DateTime.UtcNow.AddMinutes(1));
+                h.WaitCycles(1, e.RequestPushOnce);
+                Assert.Equal("a again", Read(h.Root, "docs\\a.txt"));
+                Assert.Equal("c", Read(h.Root, "docs\\sub\\c.txt"));
+                // Nothing is left that would send clients deleting them again.
+                using (Wire w = new Wire(h.Port))
+                {
+                    w.Use("docs");
+                    Assert.Empty(w.Lines("TOMBS2 0"));
+                }
+                Assert.Empty(h.Server.LoadDeletions());
+            }
+        }
+
+        [Fact]
         public void TheLoopRestsUntilTheIntervalUnlessALocalFileChanges()
         {
             using (Harness h = new Harness())
@@ -166,6 +198,37 @@ namespace BackupTool.Tests
                 Assert.Equal("a", Read(h.Local, "docs\\a.txt"));
                 File.Move(incoming, Harness.At(h.Root, "docs\\b.txt"));
                 Harness.WaitFor(() => File.Exists(Harness.At(h.Local, "docs\\b.txt")));
+            }
+        }
+
+        [Fact]
+        public void AfterAServerRestartAClientStillGetsWhatChangedWhileTheServerWasDown()
+        {
+            using (Harness h = new Harness())
+            {
+                Harness.Put(h.Root, "docs\\a.txt", "a");
+                h.StartServer();
+                List<SyncTask> tasks = h.Task("docs");
+                SyncEngine e = h.Client(tasks, interval: 300);
+                h.WaitCycles(1, e.Start);
+                h.Server.Stop();
+                Harness.Put(h.Root, "docs\\b.txt", "b");
+                System.Threading.ManualResetEvent listening = new System.Threading.ManualResetEvent(false);
+                ServerEngine again = new ServerEngine(h.Root, h.Port, Harness.Key, s => { if (s.StartsWith("服务运行中")) listening.Set(); });
+                again.Start();
+                try
+                {
+                    Assert.True(listening.WaitOne(10000), "server did not start again");
+                    using (Wire w = new Wire(h.Port))
+                    {
+                        w.Use("docs");
+                        // A client that knows no version yet asks with 0 and gets the whole listing.
+                        Assert.Equal(new[] { "a.txt", "b.txt" }, w.Lines("LISTV 0").OrderBy(p => p));
+                    }
+                    h.WaitCycles(1, e.RequestPushOnce);
+                    Assert.Equal("b", Read(tasks[0].LocalPath, "b.txt"));
+                }
+                finally { again.Stop(); }
             }
         }
 
